@@ -136,9 +136,8 @@ namespace Text2Audio
 
         private static void HandleParmKVP(string parm)
         {
-            // A value containing '=' splits into more than two parts and the whole argument is
-            // ignored, so text with '=' in it cannot be passed through text=.
-            var KVP = parm.Split('=');
+            // Splits at the first '=' only, so a value may hold '='.
+            var KVP = parm.Split('=', 2);
             if (KVP.Length == 2)
             {
                 // Keys are matched case-insensitively. Arguments are applied in order, so a later
@@ -214,8 +213,8 @@ namespace Text2Audio
 
         private static void TrySetsamplesPerSecond(string v)
         {
-            // Only rates strictly above 8000 are taken, so sps=8000 keeps the 32000 default.
-            if (int.TryParse(v, out int val) && val > 8000)
+            // Only rates of 8000 and above are taken; a lower one keeps the 32000 default.
+            if (int.TryParse(v, out int val) && val >= 8000)
             {
                 SPS = val;
             }
@@ -263,7 +262,9 @@ namespace Text2Audio
 
         private static void ReadTxtFile(string v)
         {
-            // A missing file is skipped without error and leaves any earlier text in place.
+            // A missing file leaves any earlier text in place; Main reports it (17) only when no
+            // text is given.
+            path = v;
             if (File.Exists(v))
             {
                 plainText = File.ReadAllText(v);

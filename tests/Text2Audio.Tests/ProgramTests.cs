@@ -64,8 +64,8 @@ namespace Text2Audio.Tests
         {
             Assert.Equal(0, Run("text=Hello world", "save=hello.wav"));
             AssertSpeech("hello.wav");
-            Assert.Equal(0, Run("plaintext=Hello world", "output=hello2.wav"));
-            AssertSpeech("hello2.wav");
+            Assert.Equal(0, Run("plaintext=1 + 1 = 2", "output=sum.wav"));
+            AssertSpeech("sum.wav");
         }
 
         [Fact]
@@ -77,13 +77,14 @@ namespace Text2Audio.Tests
             Assert.Equal(0, Run("text=A text file with rather more words in it", "save=same.wav"));
             Assert.Equal(Wav("same.wav").Data.Length, Wav("file.wav").Data.Length);
             Assert.Equal(Wav("same.wav").Data.Length, Wav("file2.wav").Data.Length);
+            Assert.Equal(17, Run("txt=missing.txt", "save=missing.wav"));
         }
 
         [Fact]
         public void FormatArgumentsSetTheWavFormat()
         {
-            Assert.Equal(0, Run("text=Hello", "save=format.wav", "sps=22050", "abps=8", "Stereo"));
-            AssertSpeech("format.wav", 22050, 8, 2);
+            Assert.Equal(0, Run("text=Hello", "save=format.wav", "sps=8000", "abps=8", "Stereo"));
+            AssertSpeech("format.wav", 8000, 8, 2);
             Assert.Equal(0, Run("text=Hello", "save=format2.wav", "sps=16000", "abps=Sixteen", "Stereo"));
             AssertSpeech("format2.wav", 16000, 16, 2);
         }
