@@ -71,10 +71,11 @@ namespace Text2Audio.Tests
         [Fact]
         public void TextFileIsSpoken()
         {
-            File.WriteAllText(Path.Combine(Dir, "words.txt"), "A text file with rather more words in it");
+            var words = "A text file with rather more words in it";
+            File.WriteAllText(Path.Combine(Dir, "words.txt"), words);
             Assert.Equal(0, Run("txt=words.txt", "save=file.wav"));
             Assert.Equal(0, Run("source=words.txt", "save=file2.wav"));
-            Assert.Equal(0, Run("text=A text file with rather more words in it", "save=same.wav"));
+            Assert.Equal(0, Run("text=" + words, "save=same.wav"));
             Assert.Equal(Wav("same.wav").Data.Length, Wav("file.wav").Data.Length);
             Assert.Equal(Wav("same.wav").Data.Length, Wav("file2.wav").Data.Length);
             Assert.Equal(17, Run("txt=missing.txt", "save=missing.wav"));
@@ -101,11 +102,14 @@ namespace Text2Audio.Tests
         }
 
         [Fact]
-        public void VolumeChangesLoudness()
+        public void VolumeChangesLoudnessAndIsClampedAtHundred()
         {
             Assert.Equal(0, Run("text=Hello", "save=loud.wav"));
             Assert.Equal(0, Run("text=Hello", "save=quiet.wav", "volume=20"));
-            Assert.True(Loudness(Wav("quiet.wav").Data) < Loudness(Wav("loud.wav").Data) / 2);
+            Assert.Equal(0, Run("text=Hello", "save=over.wav", "volume=250"));
+            var full = Loudness(Wav("loud.wav").Data);
+            Assert.True(Loudness(Wav("quiet.wav").Data) < full / 2);
+            Assert.InRange(Loudness(Wav("over.wav").Data), full * 0.9, full * 1.1);
         }
 
         [Fact]
@@ -125,15 +129,6 @@ namespace Text2Audio.Tests
             Assert.Equal(0, Run("text=A much longer sentence than hi", "save=longer.wav", "sps=11025"));
             AssertSpeech("later.wav", 11025);
             Assert.Equal(Wav("longer.wav").Data.Length, Wav("later.wav").Data.Length);
-        }
-
-        [Fact]
-        public void VolumeAboveHundredIsClamped()
-        {
-            Assert.Equal(0, Run("text=Hello", "save=full.wav"));
-            Assert.Equal(0, Run("text=Hello", "save=over.wav", "volume=250"));
-            var full = Loudness(Wav("full.wav").Data);
-            Assert.InRange(Loudness(Wav("over.wav").Data), full * 0.9, full * 1.1);
         }
     }
 }
