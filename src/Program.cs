@@ -108,7 +108,7 @@ namespace Text2Audio
                     code++;
                 }
             }
-            return false;
+            return code > 0;
         }
 
         private static void TryHandleAttr(string parm)

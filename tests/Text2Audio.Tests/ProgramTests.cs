@@ -118,6 +118,7 @@ namespace Text2Audio.Tests
             Assert.Equal(16, Run("text=Hello"));
             Assert.Equal(18, Run("save=none.wav"));
             Assert.Equal(-241 & 0xFF, Run("text=Hello", "save=no-such-folder/out.wav"));
+            Assert.Equal(1, Run("text=Hello", "save=first.wav", "save="));
         }
 
         [Fact]
