@@ -12,7 +12,7 @@ namespace Text2Audio
         private static int volume = 100;
         private static string plainText;
         public static VoiceGender voiceGender = VoiceGender.NotSet;
-        private static string vioceName;
+        private static string voiceName;
         private static VoiceAge voiceAge = VoiceAge.NotSet;
         private static int SPS = 32 * 1000;
         private static AudioBitsPerSample ABPS = AudioBitsPerSample.Sixteen;
@@ -54,9 +54,9 @@ namespace Text2Audio
                         if (volume > 100) { volume = 100; }
                         speaker.Volume = volume;
                         // An explicit voice name takes precedence over the gender and age hints.
-                        if (!string.IsNullOrEmpty(vioceName))
+                        if (!string.IsNullOrEmpty(voiceName))
                         {
-                            speaker.SelectVoice(vioceName);
+                            speaker.SelectVoice(voiceName);
                         }
                         else
                         {
@@ -158,11 +158,11 @@ namespace Text2Audio
                         SetOutputFileName(KVP[1]); break;
 
                     case "voice":
-                        TrySetVioceName(KVP[1]); break;
+                        TrySetVoiceName(KVP[1]); break;
 
                     case "volume":
                     case "v":
-                        TrySetVioceVolume(KVP[1]); break;
+                        TrySetVoiceVolume(KVP[1]); break;
 
                     case "sps":
                     case "samplespersecond":
@@ -172,10 +172,10 @@ namespace Text2Audio
                     case "audiobitspersample":
                         TrySetABPS(KVP[1]); break;
                     case "hint":
-                        TrySetVioceHint(KVP[1]); break;
+                        TrySetVoiceHint(KVP[1]); break;
 
                     case "age":
-                        TrySetVioceAge(KVP[1]); break;
+                        TrySetVoiceAge(KVP[1]); break;
                 }
             }
         }
@@ -194,7 +194,7 @@ namespace Text2Audio
             }
         }
 
-        private static void TrySetVioceVolume(string v)
+        private static void TrySetVoiceVolume(string v)
         {
             if (int.TryParse(v, out int val))
             {
@@ -220,7 +220,7 @@ namespace Text2Audio
             }
         }
 
-        private static void TrySetVioceAge(string v)
+        private static void TrySetVoiceAge(string v)
         {
             if (int.TryParse(v, out int val))
             {
@@ -235,7 +235,7 @@ namespace Text2Audio
             else if (Enum.TryParse(v, out VoiceAge eVA)) { voiceAge = eVA; }
         }
 
-        private static void TrySetVioceHint(string v)
+        private static void TrySetVoiceHint(string v)
         {
             if (int.TryParse(v, out int val))
             {
@@ -249,9 +249,9 @@ namespace Text2Audio
             }
         }
 
-        private static void TrySetVioceName(string v)
+        private static void TrySetVoiceName(string v)
         {
-            vioceName = v;
+            voiceName = v;
         }
 
         private static void SetOutputFileName(string v)
