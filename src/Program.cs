@@ -167,7 +167,7 @@ namespace Text2Audio
                     case "sps":
                     case "samplespersecond":
                     case "samplepersecond":
-                        TrySetsamplesPerSecond(KVP[1]); break;
+                        TrySetSamplesPerSecond(KVP[1]); break;
                     case "abps":
                     case "audiobitspersample":
                         TrySetABPS(KVP[1]); break;
@@ -211,7 +211,7 @@ namespace Text2Audio
             plainText = v;
         }
 
-        private static void TrySetsamplesPerSecond(string v)
+        private static void TrySetSamplesPerSecond(string v)
         {
             // Only rates of 8000 and above are taken; a lower one keeps the 32000 default.
             if (int.TryParse(v, out int val) && val >= 8000)
