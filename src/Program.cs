@@ -232,7 +232,7 @@ namespace Text2Audio
                 else if (val <= 45) { voiceAge = VoiceAge.Adult; }
                 else { voiceAge = VoiceAge.Senior; }
             }
-            else if (Enum.TryParse(v, out VoiceAge eVA)) { voiceAge = eVA; }
+            else if (Enum.TryParse(v, out VoiceAge age)) { voiceAge = age; }
         }
 
         private static void TrySetVoiceHint(string v)
