@@ -36,7 +36,7 @@ namespace Text2Audio
             // The file is read only when no text has already been given.
             if (!string.IsNullOrEmpty(path) && string.IsNullOrEmpty(plainText))
             {
-                try { plainText = System.IO.File.ReadAllText(path); } catch { return 17; }
+                try { plainText = File.ReadAllText(path); } catch { return 17; }
             }
             if (string.IsNullOrEmpty(plainText)) { return 18; }
             try
